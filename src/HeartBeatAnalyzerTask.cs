@@ -41,9 +41,8 @@ namespace HeartBeatAnalyzer
 
                 // Attaching makes the IDC tables readable from within the heartbeat database. The
                 // meta-data queries also name IDC_DATABASE.db_meta_data directly. The file name is
-                // spliced in inside single quotes, so a path that contains a quote breaks this
-                // statement.
-                string attachIdcDBCmd = "ATTACH '" + options.IdcDatabaseFilename + "' AS IDC_DATABASE";
+                // spliced in inside single quotes, so each quote in the path is doubled.
+                string attachIdcDBCmd = "ATTACH '" + options.IdcDatabaseFilename.Replace("'", "''") + "' AS IDC_DATABASE";
                 dbEng.RunQuery(attachIdcDBCmd);
 
                 string indices = null;
@@ -321,8 +320,8 @@ namespace HeartBeatAnalyzer
 														analysis_interval;";
 
                 // This adds one midnight boundary for every calendar day after the start day, up
-                // to and including the end date. When start and end are less than one whole day
-                // apart, the seed is NULL. Example: start 2020-01-01 09:30, end 2020-01-03 14:00
+                // to and including the end date. When start and end fall on the same date, the
+                // seed is NULL. Example: start 2020-01-01 09:30, end 2020-01-03 14:00
                 // seeds 2020-01-02, then adds 2020-01-03, and stops there because 2020-01-03 is
                 // not less than the end date.
                 string recursive_insert_tmp_s0_ts =
@@ -330,15 +329,15 @@ namespace HeartBeatAnalyzer
 											WITH RECURSIVE
 											  cnt(x) AS (
 											     SELECT 
-													case when cast( julianday( interval_end_local ) - julianday( interval_start_local ) as int) > 0 then date( interval_start_local, '+1 day' ) end from analysis_interval
+													case when date( interval_end_local ) > date( interval_start_local ) then date( interval_start_local, '+1 day' ) end from analysis_interval
 											     UNION ALL
 											     SELECT date( x, '+1 day' ) FROM cnt, analysis_interval where x < date( interval_end_local )
 											  )
 											SELECT x FROM cnt;";
 
-                // This removes the NULL seed left by the recursive insert when the span is shorter
-                // than a day. It also drops boundaries more than two days past the current date,
-                // so a bad close timestamp cannot produce a run of future days.
+                // This removes the NULL seed left by the recursive insert when start and end fall
+                // on the same date. It also drops boundaries more than two days past the current
+                // date, so a bad close timestamp cannot produce a run of future days.
                 string delete_tmp_s0_ts =
                                         @"delete from tmp_s0_ts
 										where ts is NULL or ts > date('now','+2 day');";

@@ -15,6 +15,9 @@ namespace HeartBeatAnalyzer.Tests
     {
         private const string Guid = "0f8fad5b-d9cb-469f-a165-70867728950e";
         private const string Lead = Guid + ",HeartBeatAnalyzerTask,1.0.0.0,";
+        private const string Schema = "create table db_meta_data (session_id int, key text, value text);" +
+            "create table inputs (session_id int, id_input int, input_description text);" +
+            "create table counters_ull_time_data (session_id int, id_input int, measurement_time datetime)";
 
         private static void Exec(SqliteConnection connection, string sql, params object[] values)
         {
@@ -82,12 +85,11 @@ namespace HeartBeatAnalyzer.Tests
         [Fact]
         public void ExecuteWritesPerDayTaskAndServiceOnTime()
         {
-            string folder = Directory.CreateTempSubdirectory().FullName;
+            // A quote in the path must not break the ATTACH of the IDC database.
+            string folder = Directory.CreateTempSubdirectory("o'neil").FullName;
             Run(connection =>
             {
-                Exec(connection, "create table db_meta_data (session_id int, key text, value text);" +
-                    "create table inputs (session_id int, id_input int, input_description text);" +
-                    "create table counters_ull_time_data (session_id int, id_input int, measurement_time datetime)");
+                Exec(connection, Schema);
                 AddSession(connection, 1, "2020-01-01 09:30:00", "2020-01-03 14:00:00");
                 // 180 seconds is not more than 180: an invalid session.
                 AddSession(connection, 2, "2020-01-02 10:00:00", "2020-01-02 10:03:00");
@@ -112,6 +114,26 @@ namespace HeartBeatAnalyzer.Tests
                 Lead + "2020-01-02 00:00:00,86400,0,0,0,0",
                 Lead + "2020-01-03 00:00:00,50400,60," + Pcnt(60, 50400) + ",0,0"
             }, File.ReadAllLines(Path.Combine(folder, "V8HEART_BEAT_SERVICE.csv")));
+            Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void ExecuteSplitsASpanUnderADayAtMidnight()
+        {
+            string folder = Directory.CreateTempSubdirectory().FullName;
+            Run(connection =>
+            {
+                Exec(connection, Schema);
+                AddSession(connection, 1, "2020-01-01 22:00:00", "2020-01-02 03:00:00");
+                AddSamples(connection, 1, 2, "2020-01-02 01:00:00", 240);
+            }, folder);
+
+            string[] lines = File.ReadAllLines(Path.Combine(folder, "V8HEART_BEAT_SERVICE.csv"));
+            Assert.Equal(new[]
+            {
+                Lead + "2020-01-01 00:00:00,7200,0,0,0,0",
+                Lead + "2020-01-02 00:00:00,10800,1200," + Pcnt(1200, 10800) + ",0,0"
+            }, lines[1..]);
             Directory.Delete(folder, true);
         }
 
