@@ -436,8 +436,7 @@ namespace HeartBeatAnalyzer
 
                 // Each result set is written as a separate output, with a file prefix that tells
                 // task data apart from service data.
-                DataTable hbTaskAtlTableData = new DataTable();
-                hbTaskAtlTableData = dbEng.RetrieveTableData(query_task_stage_results);
+                DataTable hbTaskAtlTableData = dbEng.RetrieveTableData(query_task_stage_results);
                 GenerateATLOutput(hbTaskAtlTableData, AssemblyVersion.ToString(), Id, options.SystemGuid,
                         options.Logger, dbEng, HEARTBEAT_TASK_FILEPREFIX, options.CollectorDataLocation, true);
 
@@ -473,8 +472,7 @@ namespace HeartBeatAnalyzer
 													group by d.dt) b
 												on a.dt=b.dt;";
 
-                DataTable hbservAtlTableData = new DataTable();
-                hbservAtlTableData = dbEng.RetrieveTableData(query_stage_results);
+                DataTable hbservAtlTableData = dbEng.RetrieveTableData(query_stage_results);
                 GenerateATLOutput(hbservAtlTableData, AssemblyVersion.ToString(), Id, options.SystemGuid,
                         options.Logger, dbEng, HEARTBEAT_SERVICE_FILEPREFIX, options.CollectorDataLocation, true);
 
