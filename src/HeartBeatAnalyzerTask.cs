@@ -444,7 +444,7 @@ namespace HeartBeatAnalyzer
                 // This is the same calculation as the task query, but it filters on the service
                 // heartbeat input description. Any change to one of the two queries has to be made
                 // in the other as well.
-                string query_stage_results =
+                string query_service_stage_results =
                         @"select 
 													strftime('%Y-%m-%d %H:%M:%S',a.dt) as dt,
 													a.duration,
@@ -472,8 +472,8 @@ namespace HeartBeatAnalyzer
 													group by d.dt) b
 												on a.dt=b.dt;";
 
-                DataTable hbservAtlTableData = dbEng.RetrieveTableData(query_stage_results);
-                GenerateATLOutput(hbservAtlTableData, AssemblyVersion.ToString(), Id, options.SystemGuid,
+                DataTable hbServiceAtlTableData = dbEng.RetrieveTableData(query_service_stage_results);
+                GenerateATLOutput(hbServiceAtlTableData, AssemblyVersion.ToString(), Id, options.SystemGuid,
                         options.Logger, dbEng, HEARTBEAT_SERVICE_FILEPREFIX, options.CollectorDataLocation, true);
 
                 #endregion
