@@ -3,7 +3,6 @@ using Intel.SUR.Common;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Dynamic;
 using System.IO;
 
 
